@@ -155,7 +155,7 @@ namespace Ixvera
                             var node = Server.Core.GetNodeByComplexQuery(idPath, out _success);
                             if (_success)
                             {
-                                str = node.GetAttributeValue();
+                                str = node.GetAttributeValue(true);
                             }
 
                             Diagnostics.Trace3("GetStringAttributeByPath: " + idPath + " value: " + str + " success: " + _success);
@@ -175,7 +175,7 @@ namespace Ixvera
                             var node = Server.Core.GetNodeByComplexQuery(idPath, out success);
                             if (success)
                             {
-                                success = node.SetAttributeValue(attrValue);
+                                success = node.SetAttributeValue(attrValue, true, false);
                             }
 
                             Diagnostics.Trace3("SetStringAttributeByPath: " + idPath + " value: " + attrValue + " success: " + success);
@@ -218,7 +218,7 @@ namespace Ixvera
                             {
                                 // The false argument writes the value without conversion; the
                                 // result is false when either the lookup or the write fails.
-                                success = node.SetAttributeValue(attrValue, false);
+                                success = node.SetAttributeValue(attrValue, false, false);
                             }
 
                             Diagnostics.Trace3("SetStringAttributeByPathUnconverted(): " + idPath + " value: " + attrValue + " success: " + success);

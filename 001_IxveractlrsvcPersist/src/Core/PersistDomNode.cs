@@ -458,7 +458,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         public IPersistDomNode GetParentResource(out bool succes)
         {
             succes = mParent != null;
-            return mParent;
+            return succes ? mParent : InvalidPersistDomNode.InvalidInstance;
         }
 
         public int GetResourceId()

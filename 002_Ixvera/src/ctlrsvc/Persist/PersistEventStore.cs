@@ -70,10 +70,10 @@ namespace Ixvera.ctlrsvc.Persist
         /// </summary>
         private static readonly IList<ResourceNotifyType> mNotifyTypes = new List<ResourceNotifyType>
         {
-            ResourceNotifyType.CREATE,
-            ResourceNotifyType.MODIFIED,
-            ResourceNotifyType.DELETED,
-            ResourceNotifyType.INITIALIZED
+            ResourceNotifyType.ResourceAdded,
+            ResourceNotifyType.ResourceRemoved,
+            ResourceNotifyType.ResourceReplaced,
+            ResourceNotifyType.ResourceUpdated
         };
 
         /// <summary>
@@ -84,14 +84,14 @@ namespace Ixvera.ctlrsvc.Persist
         {
             switch (coreNotifyType)
             {
-                case ResourceCoreNotifyType.RESOURCE_CREATE:
-                    return ResourceNotifyType.CREATE;
-                case ResourceCoreNotifyType.RESOURCE_MODIFIED:
-                    return ResourceNotifyType.MODIFIED;
-                case ResourceCoreNotifyType.RESOURCE_DELETED:
-                    return ResourceNotifyType.DELETED;
-                case ResourceCoreNotifyType.RESOURCE_INIT:
-                    return ResourceNotifyType.INITIALIZED;
+                case ResourceCoreNotifyType.Added:
+                    return ResourceNotifyType.ResourceAdded;
+                case ResourceCoreNotifyType.Removed:
+                    return ResourceNotifyType.ResourceRemoved;
+                case ResourceCoreNotifyType.Replaced:
+                    return ResourceNotifyType.ResourceReplaced;
+                case ResourceCoreNotifyType.Updated:
+                    return ResourceNotifyType.ResourceUpdated;
                 default:
                     throw new PersistException(string.Format("Invalid notify type"));
             }
@@ -111,6 +111,21 @@ namespace Ixvera.ctlrsvc.Persist
             // The count is a plain int bumped outside any lock, so under concurrent Add and Remove
             // calls Total may drift from the real number of stored handlers.
             mTotalCount++;
+        }
+
+        /// <summary>
+        /// Schedules each handler registered on the node for this kind on its session's scheduler,
+        /// with the ids taken now.
+        /// </summary>
+        public void ResourceChanged(IPersistDomNode node, ResourceCoreNotifyType coreNotifyType, IPersistDomNode resourceChanged)
+        {
+            var type = Translate(coreNotifyType);
+            var resourceId = node.ObjectId;
+            var changedResourceId = resourceChanged.ObjectId;
+            foreach (var handler in new List<ActiveHandler<INotifyResource>>(mHandlerStore[node, type]))
+            {
+                handler.ActiveObject.Schedule(() => handler.Handler.ResourceChanged(type, resourceId, changedResourceId));
+            }
         }
 
         public void DeactiveHandlersFor(IPersistDomNode node)
@@ -213,6 +228,20 @@ namespace Ixvera.ctlrsvc.Persist
             sessionTable.Add(session.Node, active);
             mHandlerStore.Add(session.Node, active);
             mTotalCount++;
+        }
+
+        /// <summary>
+        /// Schedules each handler registered on the parent resource on its session's scheduler,
+        /// with the ids and values taken now.
+        /// </summary>
+        public void AttributeChanged(IPersistDomNode attribute, IPersistDomNode parentResource, string strval, int intval, bool isIntegerKind, bool deprecated)
+        {
+            var resourceId = parentResource.ObjectId;
+            var attributeId = attribute.TypeId;
+            foreach (var handler in new List<ActiveHandler<INotifyAttribute>>(mHandlerStore[parentResource]))
+            {
+                handler.ActiveObject.Schedule(() => handler.Handler.AttributeChanged(resourceId, attributeId, strval, intval, isIntegerKind, deprecated));
+            }
         }
 
         public void RemoveHandlersFor(ServerSession session)

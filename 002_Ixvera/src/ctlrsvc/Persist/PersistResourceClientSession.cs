@@ -130,9 +130,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("GetChildResource()");
                         bool success = false;
-                        // The lookup reports success through a ref flag, not an out flag, so
-                        // success must start false here.
-                        var node = mNode.GetChildResource(id, ref success);
+                        var node = mNode.GetChildResource(id, out success);
                     // When the node reports no such child, DusAssert throws a PersistException
                     // naming the client, the path and the id read as a Resources value. The caller
                     // never receives a wrapper for a missing child.
