@@ -108,6 +108,24 @@ namespace Ixvera.Persist.Tests
         }
 
         [Fact]
+        public void Templates_EveryResourceCreatesAndLoadsAgain()
+        {
+            using (var host = new ServerHost().Start())
+            {
+                bool ok;
+                foreach (Resources id in System.Enum.GetValues(typeof(Resources)))
+                {
+                    if (id == Resources.RES_ROOT)
+                        continue;
+                    Assert.True(host.Root.AddChildResource(host.Session.CreateResource((int)id, ServerHost.Defaults, out ok)), id.ToString());
+                    Assert.True(ok, id.ToString());
+                }
+                host.Restart();
+                Assert.Equal(18, host.Root.GetNofChildResources());
+            }
+        }
+
+        [Fact]
         public void Properties_ReadFromAndWrittenToXml_UnknownOrMisplacedIsFatal()
         {
             using (var host = new ServerHost(ServerHost.Sample).Start())
