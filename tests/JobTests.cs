@@ -208,6 +208,20 @@ namespace Ixvera.Persist.Tests
                 Assert.Equal("changed", host.Root.GetChildResource((int)Resources.RES_MEDIA).GetStringAttribute((int)Attributes.ATTR_NAME));
                 Assert.Equal("", host.Root.GetChildResource((int)Resources.RES_ACCOUNT).GetStringAttribute((int)Attributes.ATTR_ACCOUNT_DOMAIN));
             }
+
+            // A failed save is tried again at the next period: here the temporary folder is made late.
+            using (var host = new ServerHost(ServerHost.Sample))
+            {
+                var temp = Path.Combine(host.Folder, "temp");
+                host.Start(temp);
+                host.Root.GetChildResource((int)Resources.RES_MEDIA).SetStringAttribute((int)Attributes.ATTR_NAME, "retried");
+                for (var i = 0; i < 100 && !File.Exists(host.ConfigPath + ".tmp"); i++)
+                    Thread.Sleep(100);
+                Directory.CreateDirectory(temp);
+                for (var i = 0; i < 100 && !host.SavedText().Contains("retried"); i++)
+                    Thread.Sleep(100);
+                Assert.Contains("<ATTR_NAME>retried</ATTR_NAME>", host.SavedText());
+            }
         }
 
         [Fact]
@@ -219,6 +233,15 @@ namespace Ixvera.Persist.Tests
                 host.Start();
                 Assert.Equal(4, host.Root.GetNofChildResources());
                 Assert.False(File.Exists(host.ConfigPath));
+            }
+
+            // A backup that cannot be written leaves the loaded current file in place.
+            using (var host = new ServerHost(ServerHost.Sample))
+            {
+                Directory.CreateDirectory(host.ConfigPath + ".bak");
+                host.Start();
+                Assert.Equal(4, host.Root.GetNofChildResources());
+                Assert.True(File.Exists(host.ConfigPath));
             }
         }
 

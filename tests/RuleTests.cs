@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -49,6 +50,16 @@ namespace Ixvera.Persist.Tests
                 Assert.Throws<DusFatalError>(() => account.GetAllAttributes(true));
                 Assert.True(account.SetStringAttributeSecret((int)Attributes.ATTR_ACCOUNT_PASSWORD, "new"));
                 Assert.Equal("new", account.GetStringAttributeSecret((int)Attributes.ATTR_ACCOUNT_PASSWORD));
+
+                // A new secret attribute's value stays out of the trace.
+                var log = new StringWriter();
+                var listener = new TextWriterTraceListener(log);
+                Trace.Listeners.Add(listener);
+                var secret = new AttributeItem { Id = (int)Attributes.ATTR_NAME, Value = "hidden", Properties = new AttributeProperties { Secret = true } };
+                Assert.True(account.CreateAttribute(secret));
+                Trace.Listeners.Remove(listener);
+                Assert.Contains("value xxx", log.ToString());
+                Assert.DoesNotContain("hidden", log.ToString());
             }
         }
 
@@ -67,6 +78,11 @@ namespace Ixvera.Persist.Tests
                 }));
                 Assert.True(media.GetMultipleAttribute(new List<int> { (int)Attributes.ATTR_NAME, (int)Attributes.ATTR_MEDIA_WEIGHT }, out values));
                 Assert.Equal(new[] { "a4", "90" }, values.Select(v => v.Value));
+                Assert.False(media.SetMultipleAttribute(new List<AttributeItem>
+                {
+                    new AttributeItem { Id = (int)Attributes.ATTR_SHEET_HEIGHT, Value = "1" },
+                    new AttributeItem { Id = (int)Attributes.ATTR_NAME, Value = "a4" }
+                }));
                 Assert.False(media.GetMultipleAttribute(new List<int> { (int)Attributes.ATTR_NAME, (int)Attributes.ATTR_SHEET_HEIGHT }, out values));
 
                 Assert.True(media.SetMultipleAttributeByPath(new List<AttributeItemByPath> { new AttributeItemByPath { Path = "ATTR_NAME", Value = "b5" } }));
@@ -81,6 +97,8 @@ namespace Ixvera.Persist.Tests
                 Assert.True(media.CreateAttribute(new AttributeItem { Id = (int)Attributes.ATTR_SHEET_HEIGHT, Value = "2970" }));
                 Assert.Equal(2970, media.GetIntAttribute((int)Attributes.ATTR_SHEET_HEIGHT));
                 Assert.Equal(4, media.GetAllAttributes(true).Count);
+                Assert.Contains(media.GetAllAttributes(true), a => a.Id == (int)Attributes.ATTR_MEDIA_PREPRINTED && a.Value == "0");
+                Assert.Contains(media.GetAllAttributes(false), a => a.Id == (int)Attributes.ATTR_MEDIA_PREPRINTED && a.Value == "REM_FALSE");
                 Assert.True(media.DeleteAttribute((int)Attributes.ATTR_SHEET_HEIGHT));
                 Assert.False(media.HasAttribute((int)Attributes.ATTR_SHEET_HEIGHT));
             }
@@ -181,7 +199,7 @@ namespace Ixvera.Persist.Tests
                 Assert.Equal(1, host.Root.GetNofChildResources());
                 Assert.True(host.Root.HasChildResource((int)Resources.RES_NOTE));
                 Assert.False(File.Exists(temporary));
-                Assert.Contains("RES_NOTE", File.ReadAllText(host.ConfigPath + ".bak"));
+                Assert.Contains("RES_NOTE", host.SavedText());
             }
         }
 

@@ -60,9 +60,9 @@ namespace Ixvera.Persist.Tests
                 File.WriteAllText(ConfigPath, config);
         }
 
-        public ServerHost Start()
+        public ServerHost Start(string tempFolder = null)
         {
-            Server = new PersistServer(ConfigPath, Folder);
+            Server = new PersistServer(ConfigPath, tempFolder ?? Folder);
             Server.ServerStoppedFaseCompletedHandler += () => mStopped.Set();
             Server.Init();
             Server.Register();

@@ -115,7 +115,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         public void Save(IActiveObject serverActiveObject)
         {
             // The dirty flag is cleared before writing, so edits made during the write mark it
-            // again and the next call saves them.
+            // again and the next call saves them; a failed write sets it again too.
             if (mIsDirty == false)
             {
                 return;
@@ -175,8 +175,8 @@ namespace Ixvera.ctlrsvc.Persist.Core
             }
             catch (Exception e)
             {
-                // The dirty flag stays cleared after a failure, so the next call retries only if
-                // the tree changed again or SaveOnTerminate forces it.
+                // The dirty flag is set again after a failure, so the next call retries.
+                mIsDirty = true;
                 mRetryCounter++;
                 if (mRetryCounter >= MaximumSaveRetries)
                 {
@@ -246,9 +246,10 @@ namespace Ixvera.ctlrsvc.Persist.Core
                 Dus.Trace1("Error detected in LoadAndCopyFile" + e.ToString());
                 Dus.Trace1("Invalid <" + tag + "> configuration file detected: " + source);
                 Dus.Trace1("Removing invalid configuration file : " + source);
-                // Any failure deletes the source, even when the load succeeded and only the
-                // delete, copy or move failed, and isLoaded may already be true.
-                System.IO.File.Delete(source);
+                // Only a source that failed to load is deleted; when only the delete, copy or move
+                // failed, the loaded source is kept.
+                if (!isLoaded)
+                    System.IO.File.Delete(source);
             }
             return isLoaded;
         }
@@ -256,7 +257,8 @@ namespace Ixvera.ctlrsvc.Persist.Core
         private void Load(bool createNewFile, string rootnode)
         {
             // # 1 - try to load the temporary file name => assume that the .save() method was terminated incorrectly:
-            if (LoadAndCopyFile("TEMPORARY", mConfigXmlTmpPath, mConfigXmlBckPath))
+            //       and finish it: the temporary file replaces the stale current file
+            if (LoadAndCopyFile("TEMPORARY", mConfigXmlTmpPath, mConfigXmlPath))
             {
                 return;
             }

@@ -57,9 +57,8 @@ namespace Ixvera.ctlrsvc.Persist.Core
             mStore = store;
             mTypeId = typeId;
             mIsResource = isResource;
-            mObjectId = ObjectCounter;
+            mObjectId = Interlocked.Increment(ref ObjectCounter) - 1;
             mPath = string.Empty;
-            Interlocked.Increment(ref ObjectCounter);
         }
 
         private PersistDomNode(PersistStore store, int typeId, string name, bool isResource) : this(store, typeId, isResource)
@@ -571,7 +570,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         /// </summary>
         public bool CreateAttribute(AttributeItem attrItem)
         {
-            Dus.Trace2("CreateAttributes() id " + attrItem.Id + " value " + attrItem.Value + " secret " + attrItem.Properties.Secret);
+            Dus.Trace2("CreateAttributes() id " + attrItem.Id + " value " + (attrItem.Properties.Secret == true ? "xxx" : attrItem.Value) + " secret " + attrItem.Properties.Secret);
 
             return SetAttributePropertiesAndValue(attrItem, mStore.Exists(ObjectId));            
         }
@@ -1006,7 +1005,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
                 if (!child.IsResource)
                 {
                     Dus.Assert(!child.Properties.IsSecret, "Cannot read secret attributes this way.");
-                    children.Add(CreateAttributeItem(child, false));
+                    children.Add(CreateAttributeItem(child, convert));
                 }
             }
 

@@ -299,14 +299,14 @@ namespace Ixvera.ctlrsvc.Persist.Core
 		\brief Возвращает свойства соответствующего атрибута в соответствии с Common Interface.*/
 		public AttributeProperties GetAttributeProperties()
 		{
-			// Secret and dynamic-list are not part of AttributeProperties, so they are not copied
-			// here.
+			// Dynamic-list is not part of AttributeProperties, so it is not copied here.
 			return new AttributeProperties
 			{
 				Access = mAccessType,
 				Backup = mBackupType,
 				Notification = mRaiseNotification,
 				Temporary = mIsTemporary,
+				Secret = mIsSecret,
 			};
 		}
 

@@ -71,10 +71,14 @@ namespace Ixvera.ctlrsvc.Persist.Core
 		/** \~english \brief Schedule save */
 		private void ScheduleSave(object state)
 		{
-			// A tick that fires after Stop has set the flag queues nothing.
-			if(!mStopping)
+			// A tick that fires after Stop has set the flag queues nothing; the lock keeps a tick
+			// from queueing its save after Stop's completion marker.
+			lock (mScheduler)
 			{
-				mActiveObject.Schedule(mDefaultSave, mServerAO);
+				if(!mStopping)
+				{
+					mActiveObject.Schedule(mDefaultSave, mServerAO);
+				}
 			}
 		}
 
@@ -92,7 +96,10 @@ namespace Ixvera.ctlrsvc.Persist.Core
 			Dus.Trace2("--> Stopping scheduler timer");
 			// Set the flag before halting the timer so a callback already running does not queue
 			// more work.
-			mStopping = true;
+			lock (mScheduler)
+			{
+				mStopping = true;
+			}
 			mScheduler.Change(Timeout.Infinite, Timeout.Infinite);
 
 			using(var stopFinished = new AutoResetEvent(false))

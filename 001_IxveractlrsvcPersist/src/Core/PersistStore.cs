@@ -309,9 +309,8 @@ namespace Ixvera.ctlrsvc.Persist.Core
             var completeQuery = new ComplexQueryElement(parentPath);
             Dus.Assert(!string.IsNullOrEmpty(query), "invalid query detected: " + query);
 
-            // Parsing starts after the prefix only when the prefix occurs somewhere in the query,
-            // not necessarily at its start.
-            var previousIndex = query.IndexOf(REM_PREFIX) == -1 ? 0 : REM_PREFIX.Length;
+            // Parsing starts after the prefix only when the query starts with it.
+            var previousIndex = query.StartsWith(REM_PREFIX) ? REM_PREFIX.Length : 0;
 
             var queryCompleted = false;
 
@@ -340,9 +339,8 @@ namespace Ixvera.ctlrsvc.Persist.Core
                     break;
                 }
 
-                // When '[' is the last character, this index is out of range and throws rather
-                // than reporting an error.
-                if ('@' != query[indexStartAttr + 1])
+                // A '[' as the last character is reported like any other missing '@'.
+                if (indexStartAttr + 1 == query.Length || '@' != query[indexStartAttr + 1])
                 {
                     completeQuery.SetErrorMessage(string.Format(
                         "Invalid character detected in query :{0} at position:{1}. Expected '@' ", query,

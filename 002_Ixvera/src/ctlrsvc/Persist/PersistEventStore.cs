@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Ixvera.IFace.AO;
 using Ixvera.IFace.Persisti;
 using Ixvera.Proglibs.Dus;
@@ -108,9 +109,8 @@ namespace Ixvera.ctlrsvc.Persist
             // node must be set on the session before registering.
             sessionTable.Add(session.Node, type, active);
             mHandlerStore.Add(session.Node, type, active);
-            // The count is a plain int bumped outside any lock, so under concurrent Add and Remove
-            // calls Total may drift from the real number of stored handlers.
-            mTotalCount++;
+            // The count changes atomically, since sessions add and remove on their own threads.
+            Interlocked.Increment(ref mTotalCount);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Ixvera.ctlrsvc.Persist
                     // both, so the indexer here finds the session that registered the handler.
                     mSessionHandlerStore[handler.ClientSession.SessionId].Remove(node, type, handler);
                     handler.Dispose();
-                    mTotalCount--;
+                    Interlocked.Decrement(ref mTotalCount);
                 }
             }
         }
@@ -164,7 +164,7 @@ namespace Ixvera.ctlrsvc.Persist
                         sessionTable.Remove(key, activeTarget);
 
                         activeTarget.Dispose();
-                        mTotalCount--;
+                        Interlocked.Decrement(ref mTotalCount);
                     }
                 }
             }
@@ -188,7 +188,7 @@ namespace Ixvera.ctlrsvc.Persist
                         sessionTable.Remove(kv.Key, handler);
 
                         handler.Dispose();
-                        mTotalCount--;
+                        Interlocked.Decrement(ref mTotalCount);
                     }
                 }
             }
@@ -227,7 +227,7 @@ namespace Ixvera.ctlrsvc.Persist
             var active = new ActiveHandler<INotifyAttribute>(session, handler);
             sessionTable.Add(session.Node, active);
             mHandlerStore.Add(session.Node, active);
-            mTotalCount++;
+            Interlocked.Increment(ref mTotalCount);
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace Ixvera.ctlrsvc.Persist
                         sessionTable.Remove(kv.Key, handler);
 
                         handler.Dispose();
-                        mTotalCount--;
+                        Interlocked.Decrement(ref mTotalCount);
                     }
                 }
             }
@@ -274,7 +274,7 @@ namespace Ixvera.ctlrsvc.Persist
                 mSessionHandlerStore[handler.ClientSession.SessionId].Remove(node, handler);
 
                 handler.Dispose();
-                mTotalCount--;
+                Interlocked.Decrement(ref mTotalCount);
             }
         }
 
@@ -297,7 +297,7 @@ namespace Ixvera.ctlrsvc.Persist
                         sessionTable.Remove(node, activeTarget);
 
                         activeTarget.Dispose();
-                        mTotalCount--;
+                        Interlocked.Decrement(ref mTotalCount);
                     }
                 }
             }

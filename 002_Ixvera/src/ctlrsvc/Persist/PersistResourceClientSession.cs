@@ -428,13 +428,13 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("SetMultipleAttribute()");
 
-                        // result holds only the outcome of the last item, so an earlier failure
-                        // followed by a success returns true. An empty list returns true without
-                        // writing anything. There is no rollback of items already written.
+                        // Every item is written; result is false if any item failed. An empty list
+                        // returns true without writing anything. There is no rollback of items
+                        // already written.
                         bool result = true;
                         foreach (var item in items)
                         {
-                            result = mNode.SetAttributeValueOnly(item);
+                            result = mNode.SetAttributeValueOnly(item) && result;
                         }
                         return result;
                     });
@@ -447,12 +447,12 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         Dus.Dus.Trace3("SetMultipleAttributeByPath()");
 
-                        // As in SetMultipleAttribute, only the last item's result is returned, and
+                        // As in SetMultipleAttribute, any failed item makes the result false, and
                         // an empty list returns true.
                         bool result = true;
                         foreach (var item in items)
                         {
-                            result = mNode.SetAttributeValueOnly(item);
+                            result = mNode.SetAttributeValueOnly(item) && result;
                         }
                         return result;
                     });
