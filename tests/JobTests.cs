@@ -199,8 +199,7 @@ namespace Ixvera.Persist.Tests
                 host.Root.GetChildResource((int)Resources.RES_MEDIA).SetStringAttribute((int)Attributes.ATTR_NAME, "changed");
 
                 // The periodic save writes the change without a stop.
-                for (var i = 0; i < 100 && !host.SavedText().Contains("changed"); i++)
-                    Thread.Sleep(100);
+                ServerHost.WaitUntil(() => host.SavedText().Contains("changed"));
                 Assert.Contains("<ATTR_NAME>changed</ATTR_NAME>", host.SavedText());
                 Assert.DoesNotContain("transient-domain", host.SavedText());
 
@@ -215,11 +214,9 @@ namespace Ixvera.Persist.Tests
                 var temp = Path.Combine(host.Folder, "temp");
                 host.Start(temp);
                 host.Root.GetChildResource((int)Resources.RES_MEDIA).SetStringAttribute((int)Attributes.ATTR_NAME, "retried");
-                for (var i = 0; i < 100 && !File.Exists(host.ConfigPath + ".tmp"); i++)
-                    Thread.Sleep(100);
+                ServerHost.WaitUntil(() => File.Exists(host.ConfigPath + ".tmp"));
                 Directory.CreateDirectory(temp);
-                for (var i = 0; i < 100 && !host.SavedText().Contains("retried"); i++)
-                    Thread.Sleep(100);
+                ServerHost.WaitUntil(() => host.SavedText().Contains("retried"));
                 Assert.Contains("<ATTR_NAME>retried</ATTR_NAME>", host.SavedText());
             }
         }

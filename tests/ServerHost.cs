@@ -94,6 +94,15 @@ namespace Ixvera.Persist.Tests
             Start();
         }
 
+        /// <summary>
+        /// Waits up to ten seconds for the condition, e.g. for a periodic save.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
+        }
+
         public string SavedText()
         {
             return File.ReadAllText(ConfigPath);
