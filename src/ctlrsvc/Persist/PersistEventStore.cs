@@ -45,11 +45,11 @@ namespace Ixvera.ctlrsvc.Persist
     public sealed class ResourceEventStore
     {
         private int mTotalCount;
-        private readonly IPersistServer mEventStore;
+        private readonly IPersistServer mServer;
 
-        public ResourceEventStore(IPersistServer eventStore)
+        public ResourceEventStore(IPersistServer server)
         {
-            mEventStore = eventStore;
+            mServer = server;
         }
 
         public int Total { get { return mTotalCount; } }
@@ -66,7 +66,7 @@ namespace Ixvera.ctlrsvc.Persist
         private readonly ConcurrentTable2D<IPersistDomNode, ResourceNotifyType, ActiveHandler<INotifyResource>> mHandlerStore = new ConcurrentTable2D<IPersistDomNode, ResourceNotifyType, ActiveHandler<INotifyResource>>();
         
         /// <summary>
-        /// The kinds DeactiveHandlersFor sweeps; a new ResourceNotifyType must be listed here or
+        /// The kinds DeactivateHandlersFor sweeps; a new ResourceNotifyType must be listed here or
         /// its handlers survive node deactivation.
         /// </summary>
         private static readonly IList<ResourceNotifyType> mNotifyTypes = new List<ResourceNotifyType>
@@ -128,7 +128,7 @@ namespace Ixvera.ctlrsvc.Persist
             }
         }
 
-        public void DeactiveHandlersFor(IPersistDomNode node)
+        public void DeactivateHandlersFor(IPersistDomNode node)
         {
             foreach (var type in mNotifyTypes)
             {
@@ -198,15 +198,15 @@ namespace Ixvera.ctlrsvc.Persist
     public class AttributeEventStore
     {
         private int mTotalCount;
-        private readonly IPersistServer mEventStore;
+        private readonly IPersistServer mServer;
 
         //List < client, < node, handler > >
         private readonly ConcurrentDictionary<int, ConcurrentTable1D<IPersistDomNode, ActiveHandler<INotifyAttribute>>> mSessionHandlerStore = new ConcurrentDictionary<int, ConcurrentTable1D<IPersistDomNode, ActiveHandler<INotifyAttribute>>>();
         private readonly ConcurrentTable1D<IPersistDomNode, ActiveHandler<INotifyAttribute>> mHandlerStore = new ConcurrentTable1D<IPersistDomNode, ActiveHandler<INotifyAttribute>>();
 
-        public AttributeEventStore(IPersistServer eventStore)
+        public AttributeEventStore(IPersistServer server)
         {
-            mEventStore = eventStore;
+            mServer = server;
         }
 
         public int Total { get { return mTotalCount; } }
@@ -264,7 +264,7 @@ namespace Ixvera.ctlrsvc.Persist
             }
         }
 
-        public void DeactiveHandlersFor(IPersistDomNode node)
+        public void DeactivateHandlersFor(IPersistDomNode node)
         {
             foreach (var handler in new List<ActiveHandler<INotifyAttribute>>(mHandlerStore[node]))
             {

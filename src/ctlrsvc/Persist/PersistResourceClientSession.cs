@@ -20,7 +20,7 @@ namespace Ixvera.ctlrsvc.Persist
         #region private fields
         private readonly IActiveObject mClientActiveObject;
         private readonly ServerSession mServerSession;
-        private readonly IPersistServer mEventStore;
+        private readonly IPersistServer mServer;
         private readonly ctlrsvc.Persist.Core.IPersistDomNode mNode;
         #endregion
 
@@ -35,10 +35,10 @@ namespace Ixvera.ctlrsvc.Persist
         public IActiveObject Scheduler { get { return mClientActiveObject; } }
         public ctlrsvc.Persist.Core.IPersistDomNode Node { get { return mNode; } }
 
-        private PersistResourceClientSession(IPersistServer eventStore, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
+        private PersistResourceClientSession(IPersistServer server, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
         {
             mClientActiveObject = serverSession.ClientActiveObject;
-            mEventStore = eventStore;
+            mServer = server;
             mServerSession = serverSession;
             mNode = node;
             // Taking the reference here pairs with the Decrement in DisposeUnmanaged. A path that
@@ -51,9 +51,9 @@ namespace Ixvera.ctlrsvc.Persist
         /// at a node the caller already holds. Each returned wrapper adds its own reference and
         /// needs its own disposal.
         /// </summary>
-        public static PersistResourceClientSession Create(IPersistServer eventStore, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
+        public static PersistResourceClientSession Create(IPersistServer server, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
         {
-            return new PersistResourceClientSession(eventStore, serverSession, node);
+            return new PersistResourceClientSession(server, serverSession, node);
         }
 
         public override void DisposeManaged()
@@ -135,7 +135,7 @@ namespace Ixvera.ctlrsvc.Persist
                     // naming the client, the path and the id read as a Resources value. The caller
                     // never receives a wrapper for a missing child.
                     DusAssert<Resources>(success, "GetChildResource()", id);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     });
         }
 
@@ -150,7 +150,7 @@ namespace Ixvera.ctlrsvc.Persist
                         var node = mNode.GetChildResourceByAttributeValue(id, value, out _success, true);
                         // A wrapper is created even when _success is false, so the node returned
                         // for a failed lookup still gets a reference taken on it.
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -161,7 +161,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("GetChildResourceByUnconvertedAttributeValue()");
                         var node = mNode.GetChildResourceByAttributeValue(id, value, out _success, false);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -172,7 +172,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("GetChildResourceByPath()");
                         var node = mNode.GetChildResourceByPath(path, out _success);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -183,7 +183,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("GetFirstChildResource()");
                         var node = mNode.GetFirstChildResource(out _success);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -198,7 +198,7 @@ namespace Ixvera.ctlrsvc.Persist
                         // GetFirstChildResource or an earlier GetNextChildResource on the same
                         // parent.
                         var resultNode = mNode.GetNextChildResource(clientSession.mNode, out _success);
-                        return Create(mEventStore, mServerSession, resultNode);
+                        return Create(mServer, mServerSession, resultNode);
                     }));
         }
 
@@ -209,7 +209,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("GetParentResource()");
                         var node = mNode.GetParentResource(out _success);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -371,7 +371,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("CreateChildResource()");
                         var node = mNode.CreateChildResource(id, properties, out _success);
-                        return Create(mEventStore, mServerSession, node);
+                        return Create(mServer, mServerSession, node);
                     }));
         }
 
@@ -533,7 +533,7 @@ namespace Ixvera.ctlrsvc.Persist
                         if (!mNode.HasNotifyableAttributes())
                             Dus.Dus.Trace3(String.Format("Resource {0} doesn't contain notifiable attributes (yet), path:{1}", mNode.Name, mNode.Path));
 
-                        mEventStore.AttributeEventStore.Add(this, notifyHandler);
+                        mServer.AttributeEventStore.Add(this, notifyHandler);
                     });
                 }
                 else
@@ -551,7 +551,7 @@ namespace Ixvera.ctlrsvc.Persist
                 function.TryCatch(() =>
                 {
                     // Removal is keyed on this wrapper, the node and the handler together.
-                    mEventStore.AttributeEventStore.RemoveHandler(this, mNode, notifyHandler);
+                    mServer.AttributeEventStore.RemoveHandler(this, mNode, notifyHandler);
                     notifyHandler = null;  // clear deprecated handler
                 });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
             }
@@ -564,7 +564,7 @@ namespace Ixvera.ctlrsvc.Persist
                     mServerSession.GetFunctionWrapper().TryCatch(() => 
                     {
                         DusTrace3("SubscribeResourceAdded()");
-                        mEventStore.ResourceEventStore.Add(this, ResourceNotifyType.ResourceAdded, notifyHandler);
+                        mServer.ResourceEventStore.Add(this, ResourceNotifyType.ResourceAdded, notifyHandler);
 
                     });
                 }
@@ -577,7 +577,7 @@ namespace Ixvera.ctlrsvc.Persist
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
                         Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource added notification : {1}", mServerSession, mNode.Path));
-                        mEventStore.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceAdded, notifyHandler);
+                        mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceAdded, notifyHandler);
 
                         notifyHandler = null;  // clear deprecated handler
                     });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
@@ -590,7 +590,7 @@ namespace Ixvera.ctlrsvc.Persist
                     mServerSession.GetFunctionWrapper().TryCatch(() =>
                         {
                             DusTrace3("SubscribeResourceRemoved()");
-                            mEventStore.ResourceEventStore.Add(this, ResourceNotifyType.ResourceRemoved, notifyHandler);
+                            mServer.ResourceEventStore.Add(this, ResourceNotifyType.ResourceRemoved, notifyHandler);
                         });
                 }
                 else
@@ -602,7 +602,7 @@ namespace Ixvera.ctlrsvc.Persist
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
                         Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource removed notification : {1}", mServerSession, mNode.Path));
-                        mEventStore.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceRemoved, notifyHandler);
+                        mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceRemoved, notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
                     });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
         }
@@ -614,7 +614,7 @@ namespace Ixvera.ctlrsvc.Persist
                     mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
                         DusTrace3("SubscribeResourceReplaced()");
-                        mEventStore.ResourceEventStore.Add(this, ResourceNotifyType.ResourceReplaced
+                        mServer.ResourceEventStore.Add(this, ResourceNotifyType.ResourceReplaced
                             , notifyHandler);
                     });
                 }
@@ -627,7 +627,7 @@ namespace Ixvera.ctlrsvc.Persist
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
                         Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource replaced notification : {1}", mServerSession, mNode.Path));
-                        mEventStore.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceReplaced
+                        mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceReplaced
                             , notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
                     });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
@@ -641,7 +641,7 @@ namespace Ixvera.ctlrsvc.Persist
                     {
                         DusTrace3("SubscribeResourceUpdated()");
 
-                        mEventStore.ResourceEventStore.Add(this, ResourceNotifyType.ResourceUpdated
+                        mServer.ResourceEventStore.Add(this, ResourceNotifyType.ResourceUpdated
                             , notifyHandler);
                     });
                 }
@@ -654,7 +654,7 @@ namespace Ixvera.ctlrsvc.Persist
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
                         Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource updated notification : {1}", mServerSession, mNode.Path));
-                        mEventStore.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceUpdated
+                        mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceUpdated
                             , notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
                     });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
@@ -723,7 +723,7 @@ namespace Ixvera.ctlrsvc.Persist
                     // Each child gets its own wrapper and reference. The caller must dispose every
                     // element of the list.
                     foreach (var node in childResources)
-                        clientResourceList.Add(Create(mEventStore, mServerSession, node));
+                        clientResourceList.Add(Create(mServer, mServerSession, node));
                     return clientResourceList;
 
                 });

@@ -165,17 +165,17 @@ namespace Ixvera
                     mResourceEventStore.ResourceChanged(node, resourceNotifyType, resourceChanged);
                 }
 
-                public void AttributeChanged(IPersistDomNode persistDomNode, IPersistDomNode ParentResource, string strval, int intval, bool isIntegerKind, bool deprecated)
+                public void AttributeChanged(IPersistDomNode persistDomNode, IPersistDomNode parentResource, string strval, int intval, bool isIntegerKind, bool deprecated)
                 {
-                    mAttributeEventStore.AttributeChanged(persistDomNode, ParentResource, strval, intval, isIntegerKind, deprecated);
+                    mAttributeEventStore.AttributeChanged(persistDomNode, parentResource, strval, intval, isIntegerKind, deprecated);
                 }
 
                 public void NodeCleanup(IPersistDomNode persistDomNode)
                 {
                     // Both stores drop their handlers for a node that is being cleaned up, so no
                     // further change events are delivered for it.
-                    mAttributeEventStore.DeactiveHandlersFor(persistDomNode);
-                    mResourceEventStore.DeactiveHandlersFor(persistDomNode);
+                    mAttributeEventStore.DeactivateHandlersFor(persistDomNode);
+                    mResourceEventStore.DeactivateHandlersFor(persistDomNode);
                 }
 
                 public void Init()

@@ -97,8 +97,8 @@ namespace Ixvera
                         {
                             // On a failed query the returned node is still wrapped, and success
                             // reports the failure to the client.
-                            IPersistDomNode nsdpPath = Server.Core.GetNodeByComplexQuery(resourcePath, out _success);
-                            return PersistResourceClientSession.Create(mServer, this, nsdpPath);
+                            IPersistDomNode node = Server.Core.GetNodeByComplexQuery(resourcePath, out _success);
+                            return PersistResourceClientSession.Create(mServer, this, node);
                         });
                     }
                 }

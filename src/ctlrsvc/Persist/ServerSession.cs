@@ -79,7 +79,7 @@ namespace Ixvera.ctlrsvc.Persist
             this.mServer.ResourceEventStore.RemoveHandlersFor(this);
         }
 
-        public void ScheduleSessionStopping(Action<ServerSession> ActiveObjectQueueEmpty)
+        public void ScheduleSessionStopping(Action<ServerSession> activeObjectQueueEmpty)
         {
             UnregisteringSession();
 
@@ -87,17 +87,17 @@ namespace Ixvera.ctlrsvc.Persist
             // only after earlier work has drained.
             mClientActiveObject.Schedule(() =>
                 {
-                    ActiveObjectQueueEmpty(this);
+                    activeObjectQueueEmpty(this);
                 });
         }
 
-        public void ScheduleSessionUnregistering(Action<ServerSession> ActiveObjectQueueEmpty, EventWaitHandle waitHandle)
+        public void ScheduleSessionUnregistering(Action<ServerSession> activeObjectQueueEmpty, EventWaitHandle waitHandle)
         {
             UnregisteringSession();
 
             mClientActiveObject.Schedule(() =>
             {
-                ActiveObjectQueueEmpty(this);
+                activeObjectQueueEmpty(this);
                 // Signalled only after the callback returns, so a waiting thread sees the
                 // callback's effects.
                 waitHandle.Set();  

@@ -23,9 +23,9 @@ namespace Ixvera.ctlrsvc.Persist.Core
         IPersistDomNode GetNodeByComplexQuery(string query, out bool success,IPersistDomNode relativeParent = null);
         IPersistDomNode CreateResource(int id, ResourceProperties properties, out bool success);
         int ObjectCount { get; }
-        void SaveToDisk(IActiveObject Activeobject);
+        void SaveToDisk(IActiveObject activeObject);
         void CreateBackupFileIntern(string fileName);
         void CreateBackupFile(string fileName, IServerOperationMonitor resultMonitor);
-        void SaveOnTerminate(IActiveObject Activeobject);
+        void SaveOnTerminate(IActiveObject activeObject);
     }
 }

@@ -23,7 +23,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         /// The value is given both as a string and as an integer, and isIntegerKind tells which of
         /// the two applies.
         /// </summary>
-        void AttributeChanged(IPersistDomNode persistDomNode, IPersistDomNode ParentResource, string strval, int intval,
+        void AttributeChanged(IPersistDomNode persistDomNode, IPersistDomNode parentResource, string strval, int intval,
             bool isIntegerKind, bool deprecated);
 
         void NodeCleanup(IPersistDomNode persistDomNode);

@@ -59,7 +59,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         /// Counts resource children by default. Passing false changes what is counted.
         /// </summary>
         int GetNofChildResources(bool countResources = true);
-        IPersistDomNode GetParentResource(out bool succes);
+        IPersistDomNode GetParentResource(out bool success);
         int GetResourceId();
         string GetResourcePath();
         bool GetStringAttribute(int id, out string attrValue, bool secret = false);

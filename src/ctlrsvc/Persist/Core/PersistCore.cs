@@ -13,9 +13,9 @@ namespace Ixvera.ctlrsvc.Persist.Core
 {
     public class CoreFactory
     {
-        public static IPersistCore Create(CoreConfiguration configuration, IActiveObject Activeobject, string persistentXmlPath, string tempDirectory)
+        public static IPersistCore Create(CoreConfiguration configuration, IActiveObject activeObject, string persistentXmlPath, string tempDirectory)
         {
-            return new PersistCore(configuration, Activeobject, persistentXmlPath, tempDirectory);
+            return new PersistCore(configuration, activeObject, persistentXmlPath, tempDirectory);
         }
     }
 
@@ -158,7 +158,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         public int GetNofChildResources(bool countResources = true)
         { throw new InvalidUsageException(); }
 
-        public IPersistDomNode GetParentResource(out bool succes)
+        public IPersistDomNode GetParentResource(out bool success)
         { throw new InvalidUsageException(); }
 
         public int GetResourceId()
@@ -188,7 +188,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         public bool HasParentResource()
         { throw new InvalidUsageException(); }
 
-        public void PrepareChild(IActiveLock al, IPersistDomNode child, bool appenToXml)
+        public void PrepareChild(IActiveLock al, IPersistDomNode child, bool appendToXml)
         { throw new InvalidUsageException(); }
 
         public void RemoveAllChildResources()
@@ -259,7 +259,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
 
         /**XmlDocument containing the actual persist objects.
          */
-        readonly PersistDomDocument mConfigXmDocument;
+        readonly PersistDomDocument mConfigXmlDocument;
         #endregion
 
         readonly PersistResourceFactory mResourceFactory;
@@ -276,7 +276,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         }
  
         #region Public interface   
-        public PersistCore(CoreConfiguration configuration, IActiveObject Activeobject, string persistentXmlPath, string tempDirectory)
+        public PersistCore(CoreConfiguration configuration, IActiveObject activeObject, string persistentXmlPath, string tempDirectory)
         {
             mCallbacks = configuration.callbacks;
 
@@ -286,17 +286,17 @@ namespace Ixvera.ctlrsvc.Persist.Core
             Dus.Assert(configuration.resourceAdaptor.TryGetValue(configuration.rootnode, out resourceId),
                 "Configuration error: Root node is not part of resources");
 
-            mConfigXmDocument = new PersistDomDocument(persistentXmlPath, tempDirectory, configuration.CreateNewFile, configuration.rootnode);
+            mConfigXmlDocument = new PersistDomDocument(persistentXmlPath, tempDirectory, configuration.CreateNewFile, configuration.rootnode);
 
             // The store is built from the document loaded just above, so the document must be
             // created first.
-            mStore = new PersistStore(this, configuration, mConfigXmDocument.Doc, Activeobject);
+            mStore = new PersistStore(this, configuration, mConfigXmlDocument.Doc, activeObject);
 
             //If store is re-ordered, the configuration file needs to be updated in order to avoid
             //further issues.
             if (mStore.IsNormalized == true)
             {
-              mConfigXmDocument.SaveOnTerminate(Activeobject);
+              mConfigXmlDocument.SaveOnTerminate(activeObject);
               Dus.Fatal("An attribute value has been normalized which indicates a corrupted configuration file");
             }
 
@@ -305,7 +305,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
             mResourceFactory = new PersistResourceFactory(mStore);
            
             //Start listening for changes on xml document.
-            mConfigXmDocument.EnableChangedEvents();
+            mConfigXmlDocument.EnableChangedEvents();
         }
 
         public IPersistResourceFactory getResourceFactory()
@@ -338,23 +338,23 @@ namespace Ixvera.ctlrsvc.Persist.Core
             return mStore.CreateResource(id, properties, out success);
         }
 
-        public void SaveToDisk(IActiveObject Activeobject)
+        public void SaveToDisk(IActiveObject activeObject)
         {
             // Saves are scheduled through the given active object rather than done directly by the
             // store.
-            mConfigXmDocument.Save(Activeobject);
+            mConfigXmlDocument.Save(activeObject);
         }
         public void CreateBackupFileIntern(string fileName)
         {
-            mConfigXmDocument.CreateBackupFileIntern(fileName);
+            mConfigXmlDocument.CreateBackupFileIntern(fileName);
         }
         public void CreateBackupFile(string fileName, IServerOperationMonitor resultMonitor)
         {
-            mConfigXmDocument.CreateBackupFile(fileName, resultMonitor);
+            mConfigXmlDocument.CreateBackupFile(fileName, resultMonitor);
         }
-        public void SaveOnTerminate(IActiveObject Activeobject)
+        public void SaveOnTerminate(IActiveObject activeObject)
         {
-            mConfigXmDocument.SaveOnTerminate(Activeobject);
+            mConfigXmlDocument.SaveOnTerminate(activeObject);
         }
  
         #endregion

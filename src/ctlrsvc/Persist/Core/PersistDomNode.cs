@@ -108,7 +108,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
                     IntrinsicValue = mStore.getTypeAdaptor(TypeId).GetDefault(string.Empty);
 
                     Dus.Trace2("Normalized attribute :" + Name + " value set :" + Value4Logging);
-                    mStore.AtrributeValueIsNormalized();
+                    mStore.AttributeValueIsNormalized();
                 }
             }
             else
@@ -122,7 +122,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
                     IntrinsicValue = mStore.getTypeAdaptor(TypeId).GetDefault(IntrinsicValue);
 
                     Dus.Trace2("Default value set for attribute:" + Name + " value set :" + Value4Logging);
-                    mStore.AtrributeValueIsNormalized();
+                    mStore.AttributeValueIsNormalized();
                 }
             }
         }
@@ -454,10 +454,10 @@ namespace Ixvera.ctlrsvc.Persist.Core
             return result;
         }
 
-        public IPersistDomNode GetParentResource(out bool succes)
+        public IPersistDomNode GetParentResource(out bool success)
         {
-            succes = mParent != null;
-            return succes ? mParent : InvalidPersistDomNode.InvalidInstance;
+            success = mParent != null;
+            return success ? mParent : InvalidPersistDomNode.InvalidInstance;
         }
 
         public int GetResourceId()

@@ -152,7 +152,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
 
         public bool IsNormalized { get; private set; }
 
-        public void AtrributeValueIsNormalized()
+        public void AttributeValueIsNormalized()
         {
             if (!IsNormalized)
             {

@@ -78,15 +78,15 @@ namespace Ixvera.ctlrsvc.Persist.Core
 		public AdaptorConversionException(string type, string value) :
 			base($"Type: {type}, Invalid value :{(string.IsNullOrEmpty(value) ? "NULL" : value)} detected")
 		{
-			GenerateMessage(type);
+			SetSource(type);
 		}
 
 		public AdaptorConversionException(bool isMessage, string type, string message) : base(message)
 		{
-			GenerateMessage(type);
+			SetSource(type);
 		}
 
-		private void GenerateMessage(string type)
+		private void SetSource(string type)
 		{
 			// Puts the adaptor identifier in Source so the message can carry just the value.
 			Source = type;
