@@ -6,7 +6,7 @@ using Ixvera.ctlrsvc.Persist.Utility;
 using Ixvera.IFace.Persisti;
 using Ixvera.ctlrsvc.Persist.Types;
 using Ixvera.IFace.AO;
-using Dus = Ixvera.Proglibs.Dus;
+using Ixvera.Proglibs.Dus;
 
 namespace Ixvera.ctlrsvc.Persist
 {
@@ -21,7 +21,7 @@ namespace Ixvera.ctlrsvc.Persist
         private readonly IActiveObject mClientActiveObject;
         private readonly ServerSession mServerSession;
         private readonly IPersistServer mServer;
-        private readonly ctlrsvc.Persist.Core.IPersistDomNode mNode;
+        private readonly IPersistDomNode mNode;
         #endregion
 
         #region AO implementation
@@ -33,9 +33,9 @@ namespace Ixvera.ctlrsvc.Persist
         /// </summary>
         public FunctionWrapper SinglePointAccess(IActiveLock l) => mServerSession.GetFunctionWrapper();
         public IActiveObject Scheduler { get { return mClientActiveObject; } }
-        public ctlrsvc.Persist.Core.IPersistDomNode Node { get { return mNode; } }
+        public IPersistDomNode Node { get { return mNode; } }
 
-        private PersistResourceClientSession(IPersistServer server, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
+        private PersistResourceClientSession(IPersistServer server, ServerSession serverSession, IPersistDomNode node)
         {
             mClientActiveObject = serverSession.ClientActiveObject;
             mServer = server;
@@ -51,7 +51,7 @@ namespace Ixvera.ctlrsvc.Persist
         /// at a node the caller already holds. Each returned wrapper adds its own reference and
         /// needs its own disposal.
         /// </summary>
-        public static PersistResourceClientSession Create(IPersistServer server, ServerSession serverSession, ctlrsvc.Persist.Core.IPersistDomNode node)
+        public static PersistResourceClientSession Create(IPersistServer server, ServerSession serverSession, IPersistDomNode node)
         {
             return new PersistResourceClientSession(server, serverSession, node);
         }
@@ -445,7 +445,7 @@ namespace Ixvera.ctlrsvc.Persist
             using (mServerSession.ServerActiveObject.Lock())
                 return mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
-                        Dus.Dus.Trace3("SetMultipleAttributeByPath()");
+                        Dus.Trace3("SetMultipleAttributeByPath()");
 
                         // As in SetMultipleAttribute, any failed item makes the result false, and
                         // an empty list returns true.
@@ -531,7 +531,7 @@ namespace Ixvera.ctlrsvc.Persist
                         // Subscribing to a node with no notifiable attributes is still allowed. It
                         // is only traced, since such attributes may be added later.
                         if (!mNode.HasNotifyableAttributes())
-                            Dus.Dus.Trace3(String.Format("Resource {0} doesn't contain notifiable attributes (yet), path:{1}", mNode.Name, mNode.Path));
+                            Dus.Trace3(String.Format("Resource {0} doesn't contain notifiable attributes (yet), path:{1}", mNode.Name, mNode.Path));
 
                         mServer.AttributeEventStore.Add(this, notifyHandler);
                     });
@@ -547,7 +547,7 @@ namespace Ixvera.ctlrsvc.Persist
                 // Unsubscribing is not guarded by PendingUnregister, so handlers can still be
                 // removed while the session is being torn down.
                 FunctionWrapper function = mServerSession.GetFunctionWrapper();
-                Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from attribute notification of resource : {1}", mServerSession, mNode.Path));
+                Dus.Trace3(String.Format("Unsubscribing client : <{0}> from attribute notification of resource : {1}", mServerSession, mNode.Path));
                 function.TryCatch(() =>
                 {
                     // Removal is keyed on this wrapper, the node and the handler together.
@@ -576,7 +576,7 @@ namespace Ixvera.ctlrsvc.Persist
             using (mServerSession.ServerActiveObject.Lock())
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
-                        Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource added notification : {1}", mServerSession, mNode.Path));
+                        Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource added notification : {1}", mServerSession, mNode.Path));
                         mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceAdded, notifyHandler);
 
                         notifyHandler = null;  // clear deprecated handler
@@ -601,7 +601,7 @@ namespace Ixvera.ctlrsvc.Persist
             using (mServerSession.ServerActiveObject.Lock())
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
-                        Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource removed notification : {1}", mServerSession, mNode.Path));
+                        Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource removed notification : {1}", mServerSession, mNode.Path));
                         mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceRemoved, notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
                     });     // must be done to break circular reference DisposeUnmanaged<> Disposable<>
@@ -626,7 +626,7 @@ namespace Ixvera.ctlrsvc.Persist
             using (mServerSession.ServerActiveObject.Lock())
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
-                        Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource replaced notification : {1}", mServerSession, mNode.Path));
+                        Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource replaced notification : {1}", mServerSession, mNode.Path));
                         mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceReplaced
                             , notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
@@ -653,7 +653,7 @@ namespace Ixvera.ctlrsvc.Persist
             using (mServerSession.ServerActiveObject.Lock())
                 mServerSession.GetFunctionWrapper().TryCatch(() =>
                     {
-                        Dus.Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource updated notification : {1}", mServerSession, mNode.Path));
+                        Dus.Trace3(String.Format("Unsubscribing client : <{0}> from resource updated notification : {1}", mServerSession, mNode.Path));
                         mServer.ResourceEventStore.RemoveHandler(this, mNode, ResourceNotifyType.ResourceUpdated
                             , notifyHandler);
                         notifyHandler = null;  // clear deprecated handler
@@ -778,7 +778,7 @@ namespace Ixvera.ctlrsvc.Persist
         }
         /// <summary>
         /// This body is empty, so DusTrace3 calls produce no output. Only DusTrace2 and the direct
-        /// Dus.Dus.Trace3 calls write traces.
+        /// Dus.Trace3 calls write traces.
         /// </summary>
         void DusTrace3(string method, string message = "")
         {

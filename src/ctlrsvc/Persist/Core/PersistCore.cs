@@ -55,7 +55,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
             get { throw new InvalidUsageException(); }
         }
 
-        public System.Xml.XmlElement Node
+        public XmlElement Node
         {
             get { throw new InvalidUsageException(); }
         }

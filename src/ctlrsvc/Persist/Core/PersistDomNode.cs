@@ -448,7 +448,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
             var result = 0;
             foreach (var child in Children.Unremoved())
             {
-                if ((child as PersistDomNode).IsResource == countResources)
+                if (child.IsResource == countResources)
                     result++;
             }
             return result;
@@ -491,7 +491,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         {
             Dus.Trace3("RemoveChildResource: " + resourceToDelete);
             var res= false;
-            var temp = resourceToDelete;
+            IPersistDomNode temp;
             if (GetPersistChildByObjectId(Children.Unremoved(), resourceToDelete.ObjectId, out temp))
                 res = RemoveNode(temp as PersistDomNode, false); // don't remove all siblings since we have to remain together
             return res;
@@ -537,7 +537,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
                 if (mParent.MarkedForRemoval)
                     return false;
 
-                return (mParent as PersistDomNode).IsParentAlive();
+                return mParent.IsParentAlive();
             }
             return true;
         }
@@ -1187,7 +1187,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
         /// attached. An existing attribute gets the value through SetAttributeValue, so read-only
         /// attributes keep theirs, but its properties are still replaced.
         /// </summary>
-        private bool SetAttributePropertiesAndValue(Ixvera.IFace.Persisti.AttributeItem item, bool addToStore)
+        private bool SetAttributePropertiesAndValue(AttributeItem item, bool addToStore)
         {
             var ret = false;
             IPersistDomNode attributeNode;
@@ -1230,7 +1230,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
 
         private AttributeItem CreateAttributeItem(IPersistDomNode attributeNode, bool convert = true)
         {
-            return new Ixvera.IFace.Persisti.AttributeItem()
+            return new AttributeItem()
             {
                 Id = attributeNode.TypeId,
                 ParentId = attributeNode.Parent.ObjectId,

@@ -5,6 +5,8 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using Ixvera.Proglibs.Dus;
 using Ixvera.ctlrsvc.Persist.Core;
+using Ixvera.IFace.AO;
+using Ixvera.IFace.Persisti;
 
 namespace Ixvera.ctlrsvc.Persist.Utility
 {
@@ -202,20 +204,20 @@ namespace Ixvera.ctlrsvc.Persist.Utility
 
     public static class ActiveObjectExtension
     {
-        public static void Schedule<T>(this Ixvera.IFace.AO.IActiveObject ao, Action<T> action, T data)
+        public static void Schedule<T>(this IActiveObject ao, Action<T> action, T data)
         {
             // The closure captures data now, so the action later runs on the active object with
             // the value passed here.
             ao.Schedule(() => action(data));
         }
-        public static void Schedule<T, V>(this Ixvera.IFace.AO.IActiveObject ao, Action<T, V> action, T data1, V data2)
+        public static void Schedule<T, V>(this IActiveObject ao, Action<T, V> action, T data1, V data2)
         {
             ao.Schedule(() => action(data1, data2));
         }
     }
     public static class PersistTypesExtension
     {
-        public static Ixvera.IFace.Persisti.AttributeItem SetDefaultProperties(this Ixvera.IFace.Persisti.AttributeItem item)
+        public static AttributeItem SetDefaultProperties(this AttributeItem item)
         {
             // Only fills in properties when none are set; existing properties are never
             // overwritten. Returns the same item so calls can be chained.
@@ -223,21 +225,21 @@ namespace Ixvera.ctlrsvc.Persist.Utility
             {
                 Dus.Trace2("Setting default properties");
                 item.Properties = PersistProperties.CreateDefaultAttributeProperties(
-                    Ixvera.IFace.Persisti.AccessType.ACCESS_READ_WRITE,
-                    Ixvera.IFace.Persisti.BackupType.NORMAL_BACKUP,
+                    AccessType.ACCESS_READ_WRITE,
+                    BackupType.NORMAL_BACKUP,
                     false,
                     false);
             }
             return item;
         }
-        public static Ixvera.IFace.Persisti.AttributeItemByPath SetDefaultProperties(this Ixvera.IFace.Persisti.AttributeItemByPath item)
+        public static AttributeItemByPath SetDefaultProperties(this AttributeItemByPath item)
         {
             // Same defaults as the AttributeItem overload, without the trace message.
             if (item.Properties == null)
             {
                 item.Properties = PersistProperties.CreateDefaultAttributeProperties(
-                    Ixvera.IFace.Persisti.AccessType.ACCESS_READ_WRITE,
-                    Ixvera.IFace.Persisti.BackupType.NORMAL_BACKUP,
+                    AccessType.ACCESS_READ_WRITE,
+                    BackupType.NORMAL_BACKUP,
                     false,
                     false);
             }
