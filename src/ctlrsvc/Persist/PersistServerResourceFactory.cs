@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Ixvera.ctlrsvc.Persist;
 using Ixvera.ctlrsvc.Persist.Core;
+using Ixvera.ctlrsvc.Persist.Types;
 using Ixvera.IFace.Persisti;
 
 namespace Ixvera
@@ -25,86 +26,86 @@ namespace Ixvera
                     // Each entry pairs an attribute id with its initial value. An integer value
                     // creates an integer attribute and a string value creates a string attribute,
                     // and an empty string is a valid initial value.
-                    factory.AddTemplate(54, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(208, 0), 
-                            factory.CreateAttributeItem(207, 0) });
+                    factory.AddTemplate((int)Resources.RES_COUNTER, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_COUNTER_VALUE, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_COUNTER_LIMIT, 0) });
                     // This template sets the numeric size pair 2970 and 2100 next to the
                     // PAPER_FORMAT_A4 default, so if the format default is changed, those two
                     // values must be changed with it.
-                    factory.AddTemplate(17, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(38, "PAPER_FORMAT_A4"), 
-                            factory.CreateAttributeItem(46, "SHEET_COLOR_UNKNOWN"), 
-                            factory.CreateAttributeItem(35, "REM_FALSE"), 
-                            factory.CreateAttributeItem(47, 0), 
-                            factory.CreateAttributeItem(33, "MEDIA_TYPE_UNKNOWN"), 
-                            factory.CreateAttributeItem(51, ""), 
-                            factory.CreateAttributeItem(80, 2970), 
-                            factory.CreateAttributeItem(79, 2100), 
-                            factory.CreateAttributeItem(384, ""), 
-                            factory.CreateAttributeItem(385, ""), 
-                            factory.CreateAttributeItem(386, 0), 
-                            factory.CreateAttributeItem(387, 1), 
-                            factory.CreateAttributeItem(430, "SI_MEDIA_MATERIAL_PLAIN_PAPER")});
-                    factory.AddTemplate(61, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(189, 0), 
-                            factory.CreateAttributeItem(211, 0), 
-                            factory.CreateAttributeItem(190, "ERROR_TYPE_UNKNOWN"), 
-                            factory.CreateAttributeItem(416, 0), 
-                            factory.CreateAttributeItem(114, 0), 
-                            factory.CreateAttributeItem(216, ""), 
-                            factory.CreateAttributeItem(415, "")});
-                    factory.AddTemplate(52, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0)});
-                    // Attribute 1174 starts at -1, unlike the other numeric defaults here, which
+                    factory.AddTemplate((int)Resources.RES_MEDIA, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_PAPER_FORMAT, "PAPER_FORMAT_A4"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_SHEET_COLOR, "SHEET_COLOR_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_PREPRINTED, "REM_FALSE"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_WEIGHT, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_TYPE, "MEDIA_TYPE_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_NAME, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_SHEET_HEIGHT, 2970), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_SHEET_WIDTH, 2100), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_DESCRIPTION, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_VENDOR, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_THICKNESS, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_SIDES, 1), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_MATERIAL, "SI_MEDIA_MATERIAL_PLAIN_PAPER")});
+                    factory.AddTemplate((int)Resources.RES_ERROR, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_CODE, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_SUBCODE, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_TYPE, "ERROR_TYPE_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_SEVERITY, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_COUNT, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_TEXT, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ERROR_SOURCE, "")});
+                    factory.AddTemplate((int)Resources.RES_ENTRY, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0)});
+                    // ATTR_JOB_PRIORITY starts at -1, unlike the other numeric defaults here, which
                     // start at 0 or 1.
-                    factory.AddTemplate(64, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0), 
-                            factory.CreateAttributeItem(117, 0), 
-                            factory.CreateAttributeItem(611, "WAIT_REASON_UNKNOWN"),  
-                            factory.CreateAttributeItem(1174, -1)});
-                    factory.AddTemplate(16, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(33, "MEDIA_TYPE_UNKNOWN")});
-                    factory.AddTemplate(139, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0), 
-                            factory.CreateAttributeItem(51, "")});
-                    factory.AddTemplate(158, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(580, ""), 
-                            factory.CreateAttributeItem(581, "")});
-                    factory.AddTemplate(183, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0), 
-                            factory.CreateAttributeItem(51, "")});
-                    factory.AddTemplate(83, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(239, "FONT_TYPE_UNKNOWN"), 
-                            factory.CreateAttributeItem(240, "CHARSET_TYPE_UNKNOWN"), 
-                            factory.CreateAttributeItem(245, 0), 
-                            factory.CreateAttributeItem(246, 0), 
-                            factory.CreateAttributeItem(247, "REM_FALSE"), 
-                            factory.CreateAttributeItem(248, "REM_FALSE"), 
-                            factory.CreateAttributeItem(249, "REM_FALSE")});
-                    factory.AddTemplate(84, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(246, 0)});
-                    factory.AddTemplate(95, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(528, ""), 
-                            factory.CreateAttributeItem(529, ""), 
-                            factory.CreateAttributeItem(530, "")});
-                    factory.AddTemplate(98, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0), 
-                            factory.CreateAttributeItem(314, "LINK_SPEED_UNKNOWN"), 
-                            factory.CreateAttributeItem(315, "LINK_DUPLEX_UNKNOWN")});
-                    factory.AddTemplate(153, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(526, ""), 
-                            factory.CreateAttributeItem(527, "")});
-                    factory.AddTemplate(230, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(182, "")});
-                    factory.AddTemplate(110, new List<AttributeItem> { 
-                            factory.CreateAttributeItem(65, 0), 
-                            factory.CreateAttributeItem(51, ""), 
-                            factory.CreateAttributeItem(349, 0), 
-                            factory.CreateAttributeItem(348, 0)});
-                    // Types 157 and 65 are registered as dynamic lists and get no fixed attribute
+                    factory.AddTemplate((int)Resources.RES_JOB, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_JOB_STATE, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_WAIT_REASON, "WAIT_REASON_UNKNOWN"),  
+                            factory.CreateAttributeItem((int)Attributes.ATTR_JOB_PRIORITY, -1)});
+                    factory.AddTemplate((int)Resources.RES_MEDIA_TYPE, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_MEDIA_TYPE, "MEDIA_TYPE_UNKNOWN")});
+                    factory.AddTemplate((int)Resources.RES_QUEUE, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_NAME, "")});
+                    factory.AddTemplate((int)Resources.RES_CONTACT, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_CONTACT_NAME, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_CONTACT_PHONE, "")});
+                    factory.AddTemplate((int)Resources.RES_GROUP, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_NAME, "")});
+                    factory.AddTemplate((int)Resources.RES_FONT, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_TYPE, "FONT_TYPE_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_CHARSET_TYPE, "CHARSET_TYPE_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_PITCH, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_SIZE, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_BOLD, "REM_FALSE"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_ITALIC, "REM_FALSE"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_UNDERLINE, "REM_FALSE")});
+                    factory.AddTemplate((int)Resources.RES_FONT_SCALE, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_FONT_SIZE, 0)});
+                    factory.AddTemplate((int)Resources.RES_ACCOUNT, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ACCOUNT_USER, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ACCOUNT_PASSWORD, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_ACCOUNT_DOMAIN, "")});
+                    factory.AddTemplate((int)Resources.RES_NETWORK_PORT, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_LINK_SPEED, "LINK_SPEED_UNKNOWN"), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_LINK_DUPLEX, "LINK_DUPLEX_UNKNOWN")});
+                    factory.AddTemplate((int)Resources.RES_HOST, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_HOST_NAME, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_HOST_ADDRESS, "")});
+                    factory.AddTemplate((int)Resources.RES_NOTE, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_NOTE_TEXT, "")});
+                    factory.AddTemplate((int)Resources.RES_TRAY, new List<AttributeItem> { 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_INDEX, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_NAME, ""), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_TRAY_CAPACITY, 0), 
+                            factory.CreateAttributeItem((int)Attributes.ATTR_TRAY_LEVEL, 0)});
+                    // RES_MEDIA_LIST and RES_JOB_LIST are registered as dynamic lists and get no fixed attribute
                     // template.
-                    factory.AddDynamicListTemplate(157);
-                    factory.AddDynamicListTemplate(65);
+                    factory.AddDynamicListTemplate((int)Resources.RES_MEDIA_LIST);
+                    factory.AddDynamicListTemplate((int)Resources.RES_JOB_LIST);
                 }
             }
         }
