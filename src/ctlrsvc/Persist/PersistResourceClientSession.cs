@@ -67,13 +67,13 @@ namespace Ixvera.ctlrsvc.Persist
             // sessions; a new member should keep this pattern.
             using (mServerSession.ServerActiveObject.Lock())
             {
-                FunctionWrapper serverLock = mServerSession.GetFunctionWrapper();
+                FunctionWrapper functionWrapper = mServerSession.GetFunctionWrapper();
                 // Disposal can run after the server session has given up its function wrapper. In
                 // that case the reference count is left untouched, because Decrement only runs
                 // inside the wrapper.
-                if (serverLock != null)
+                if (functionWrapper != null)
                 {
-                    serverLock.TryCatch(() =>
+                    functionWrapper.TryCatch(() =>
                     {
                         DusTrace3("DisposeUnmanaged administration cleanup");
 
